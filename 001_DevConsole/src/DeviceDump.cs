@@ -19,17 +19,17 @@ namespace DevConsole
         static List<string> log = new List<string>();
         static string file = "";
 
-        private const Int32 wbfsMagic = 0x57424653;
-        private const UInt32 wiidiscMagic = 0x5D1C9EA3;
-        private const UInt16 discHeaderCopySize = 0x100;
-        private const Byte wiiSectorSize_s = 15;									// bitshift
-        private const UInt32 wiiSectorSize = (1 << wiiSectorSize_s);				// 32768
-        private const UInt32 wiiSectorsPerDisc = 286864;
+        internal const Int32 wbfsMagic = 0x57424653;
+        internal const UInt32 wiidiscMagic = 0x5D1C9EA3;
+        internal const UInt16 discHeaderCopySize = 0x100;
+        internal const Byte wiiSectorSize_s = 15;									// bitshift
+        internal const UInt32 wiiSectorSize = (1 << wiiSectorSize_s);				// 32768
+        internal const UInt32 wiiSectorsPerDisc = 286864;
         private const int wbfsHeadMagicPos = 0;
-        private const int wbfsHeadHdSecsPos = 4;
-        private const int wbfsHeadHdSecSz = 8;
-        private const int wbfsHeadWbfsSecSz = 9;
-        private const int wbfsHeadDiscTable = 12;
+        internal const int wbfsHeadHdSecsPos = 4;
+        internal const int wbfsHeadHdSecSz = 8;
+        internal const int wbfsHeadWbfsSecSz = 9;
+        internal const int wbfsHeadDiscTable = 12;
         public const int wiidiscMagicPos = 0x18;
         public const UInt32 wbfsHeaderSize = 12;
 
@@ -326,7 +326,7 @@ namespace DevConsole
         /// This returns floor(log2(size)) for size &gt;= 2, e.g. 512 gives 9. For 0 or 1 it still
         /// returns 1, because the loop body always runs once.
         /// </summary>
-        private static byte bitshift(UInt32 size)
+        internal static byte bitshift(UInt32 size)
         {
             byte BitShift = 0;
             do
@@ -340,11 +340,11 @@ namespace DevConsole
         /// Rounds x up to a multiple of hdSectorSize, which must be a power of two. For example,
         /// 9220 with 512 gives 9728.
         /// </summary>
-        private static int Align_LBA(int x, UInt32 hdSectorSize)
+        internal static int Align_LBA(int x, UInt32 hdSectorSize)
         {
             return (((x) + (int)hdSectorSize - 1) & ~((int)hdSectorSize - 1));
         }
-        private static UInt32 _be32(byte[] p, UInt32 i)
+        internal static UInt32 _be32(byte[] p, UInt32 i)
         {
             return ((UInt32)(p[i + 0] << 24) | (UInt32)(p[i + 1] << 16) | (UInt32)(p[i + 2] << 8) | (UInt32)(p[i + 3] << 0));
         }
@@ -352,7 +352,7 @@ namespace DevConsole
         /// Bit (sector - 1) of the big-endian bitmap at pos, where a clear bit means used. Sector 1
         /// is bit 0 of word 0, and sector 33 is bit 0 of word 1.
         /// </summary>
-        private static Boolean IsSectorUsed(byte[] wbfssector0, Int32 pos, UInt16 sector)
+        internal static Boolean IsSectorUsed(byte[] wbfssector0, Int32 pos, UInt16 sector)
         {
             int i = (sector - 1) / 32;
             UInt32 s = ntohi(BitConverter.ToUInt32(wbfssector0, (Int32)(pos + (4 * i))));

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using IOManager;
-using WBFS;
-
 namespace DevConsole
 {
     class Program
@@ -45,13 +42,13 @@ namespace DevConsole
 
             LoadMainScreen();
             // Any other startup arguments run as one command before the prompt appears. The echo
-            // prints them with no separator.
+            // prints them separated by spaces.
             if (args.Length > 0)
             {
                 Console.Write("\n>");
                 for (int i = 0; i < args.Length; i++)
                 {
-                   Console.Write(args[i]);
+                   Console.Write(i == 0 ? args[i] : " " + args[i]);
                 }
                 Console.WriteLine();
                 if (Commands.ContainsKey(args[0]))

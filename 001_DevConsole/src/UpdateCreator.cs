@@ -188,10 +188,7 @@ namespace DevConsole
                 byte[] md5hash = md5.ComputeHash(filestream);
                 for (int i = 0; i < md5hash.Length; i++)
                 {
-                    // Each byte is formatted without zero padding. For example, 0x0A gives "A" and
-                    // 0xFF gives "FF", so the checksum is 16 to 32 characters long. Any reader
-                    // must build it the same way.
-                    checksum += md5hash[i].ToString("X");
+                    checksum += md5hash[i].ToString("X2");
                 }
                 md5 = null;
                 filestream.Close();

@@ -7,23 +7,13 @@ namespace WBFSSync
     /// Base class for operations,
     /// which are actually threads, duplicates Thread class interface
     /// </summary>
-    public class Operation
+    public partial class Operation
     {
         /// <summary>
         /// An operation whose thread was never assigned counts as not alive, the same as one that
         /// has finished.
         /// </summary>
         public bool Alive { get { if (AsyncThread == null) return false; else return AsyncThread.IsAlive; } }
-        public ProgressIndicator Progress = new ProgressIndicator();
-
-        public bool IsSourceWBFS = false;
-        public bool IsDestinarionWBFS = false;
-
-        public string SourcePath = "";
-        public string DestinationPath = "";
-
-        public IDrive SourceDrive = null;
-        public IDrive DestinationDrive = null;
 
         /// <summary>
         /// Alive is derived from this thread, so an operation only counts as active while this

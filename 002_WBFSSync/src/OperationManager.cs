@@ -140,6 +140,7 @@ namespace WBFSSync
 
         public static void OnOperationStart(Operation operation)
         {
+            Operations.Add(operation);
             // Raising the event with no handlers attached is skipped, since the delegate is null
             // until one subscribes.
             if (OperationStartEvent != null)

@@ -337,8 +337,8 @@ namespace WBFSe3.IO
 
         public bool IsValid
         {
-            // This is true when error is non-zero.
-            get { return !(error == 0); }
+            // This is true when error is zero.
+            get { return error == 0; }
         }
 
         /// <summary>
@@ -393,9 +393,11 @@ namespace WBFSe3.IO
                 return WbfsError.DriveNotFound;
             }
             // Only the first character of the upper-cased full path is used, so a path like
-            // "e:\games" maps to index 4. A path whose full form starts with something other than
-            // a letter, such as a UNC path, gives an index outside the 0..25 range of Drives.
-            string fullpath = Path.GetFullPath(path).ToUpper();
+            // "e:\games" maps to index 4. A path that already starts with a drive letter is taken
+            // as it is, since only Windows roots it. A path whose full form starts with something
+            // other than a letter, such as a UNC path, gives an index outside the 0..25 range of
+            // Drives.
+            string fullpath = (path.Length > 1 && path[1] == ':' ? path : Path.GetFullPath(path)).ToUpper();
             char driveLetter = fullpath[0];
 
             int index = driveLetter - 'A';

@@ -32,6 +32,11 @@ namespace WbfsSync
         WbfsFileInfo[] clipboard;
         bool cutClipboard;
 
+        // Places shown in this session, as the address bar writes them, and the index of the
+        // current one.
+        List<string> history = new List<string>();
+        int historyIndex = -1;
+
         ObservableCollection<BrowserItemData> browserCollection = new ObservableCollection<BrowserItemData>();
         public ObservableCollection<BrowserItemData> BrowserCollection { get { return browserCollection; } }
 
@@ -172,6 +177,7 @@ namespace WbfsSync
             // are not added to the new listing.
             FileOp.StopLoadingFolder();
             browserCollection.Clear();
+            AddHistory(addressBar.Path);
 
             // A path that still holds a variable after expansion is handled only for the
             // %computer% and %libraries% prefixes. Any other variable leaves the list empty.
@@ -233,7 +239,7 @@ namespace WbfsSync
             if (drive.IsReady)
             {
                 QuickLink link = new QuickLink();
-                link.Text = Language.GetDriveString(drive);
+                link.Text = Core.Language.GetDriveString(drive);
                 link.Link = "%computer%\\" + drive.Name;
                 link.Icon = link.Link.GetFolderMiniature();
                 link.Level = 10;
@@ -264,10 +270,10 @@ namespace WbfsSync
             {
                 LoadPath(addressBar.Path);
             }
-            else if (addressBar.Path.ToLower().StartsWith("%computer%\\" + drive.Name))
+            else if (addressBar.Path.StartsWith("%computer%\\" + drive.Name, StringComparison.CurrentCultureIgnoreCase))
             {
                 addressBar.SetPath("%computer%");
-                FileOp.LoadComputer(FileLoadedAsync);
+                LoadPath(addressBar.Path);
             }
         }
 
@@ -275,9 +281,53 @@ namespace WbfsSync
 
         #region Routing events
 
+        /// <summary>
+        /// Shows only the items whose name holds the search text, ignoring case; an empty text
+        /// shows them all. The filter stays on the list, so later listings are filtered too.
+        /// </summary>
         private void SetSearchQuery(object sender, EventArgs e)
         {
+            string query = searchBar.Text;
+            System.Windows.Data.CollectionViewSource.GetDefaultView(browserCollection).Filter = query.Length == 0 ? null :
+                new Predicate<object>(o => (o as BrowserItemData).Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0);
+        }
 
+        /// <summary>
+        /// Records the place shown unless it is the current one. A new place drops those ahead of
+        /// the current one, as a browser does.
+        /// </summary>
+        private void AddHistory(string place)
+        {
+            if (historyIndex < 0 || string.Compare(history[historyIndex], place, StringComparison.CurrentCultureIgnoreCase) != 0)
+            {
+                history.RemoveRange(historyIndex + 1, history.Count - historyIndex - 1);
+                history.Add(place);
+                historyIndex++;
+            }
+            navigationBackward.IsEnabled = historyIndex > 0;
+            navigationForward.IsEnabled = historyIndex < history.Count - 1;
+        }
+
+        private void NavigateBackward(object sender, RoutedEventArgs e)
+        {
+            if (historyIndex > 0)
+                NavigateHistory(historyIndex - 1);
+        }
+
+        private void NavigateForward(object sender, RoutedEventArgs e)
+        {
+            if (historyIndex < history.Count - 1)
+                NavigateHistory(historyIndex + 1);
+        }
+
+        /// <summary>
+        /// Shows a place of the history; LoadPath finds it current and records nothing.
+        /// </summary>
+        private void NavigateHistory(int index)
+        {
+            historyIndex = index;
+            addressBar.SetPath(history[index]);
+            LoadPath(addressBar.Path);
         }
 
         private void ConfigClick(object sender, RoutedEventArgs e)
@@ -731,7 +781,12 @@ namespace WbfsSync
             if (item.IsFolder)
             {
                 DirectoryInfo dir = item.obj as DirectoryInfo;
-                addressBar.AppendPath(dir.Name);
+                // Library folders are listed under %libraries%, which does not expand, so they open
+                // at their own path.
+                if (EnvVars.VirtualPlace(addressBar.Path))
+                    addressBar.SetPath("%computer%\\" + dir.FullName);
+                else
+                    addressBar.AppendPath(dir.Name);
                 LoadPath(addressBar.Path);
             }
             else if (item.IsDrive)
@@ -742,8 +797,8 @@ namespace WbfsSync
             }
             else if (item.IsShortcut && item.IsShortcutDir)
             {
-                // A folder shortcut's target path is placed under %computer% before navigating.
-                string path = "%computer%" + (string)item.meta;
+                // A folder shortcut's target path is placed under "%computer%\" before navigating.
+                string path = "%computer%\\" + (string)item.meta;
                 addressBar.SetPath(path);
                 LoadPath(path);
             }
@@ -751,6 +806,7 @@ namespace WbfsSync
 
         private void Back(object sender, ExecutedRoutedEventArgs e)
         {
+            NavigateBackward(sender, e);
         }
 
         private void Delete(object sender, ExecutedRoutedEventArgs e)
@@ -767,6 +823,21 @@ namespace WbfsSync
 
         private void Rename(object sender, ExecutedRoutedEventArgs e)
         {
+            // CanRename allows one game only. Its code stays; the new title is written into its
+            // disc header.
+            WbfsFileInfo game = (fileBrowser.SelectedItem as BrowserItemData).obj as WbfsFileInfo;
+            DialogRename dialog = new DialogRename(game.Name);
+            dialog.Owner = this;
+
+            if (dialog.ShowDialog() == true)
+            {
+                WbfsError error = game.ChangeHeader(game.Code, dialog.NewTitle);
+                if (error != WbfsError.OK)
+                    MessageBox.Show(
+                        string.Format("Error renaming game, error {0}", error),
+                        "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
+                OperationFinished();
+            }
         }
 
         private void Format(object sender, ExecutedRoutedEventArgs e)

@@ -4,7 +4,7 @@ using WBFSSync.AeroControls;
 
 namespace WBFSSync
 {
-    public class Operation
+    public partial class Operation
     {
 
         ushort uid;

@@ -107,7 +107,7 @@ namespace WbfsSync.Controls
                 else if (pt.EndsWith(":"))
                 {
                     WbfsDriveInfo.GetDrive(pt, out drive);
-                    p.Text = Language.GetDriveString(drive);
+                    p.Text = Core.Language.GetDriveString(drive);
                 }
                 else
                     p.Text = pt;

@@ -22,14 +22,14 @@ namespace WbfsSync.Core {
 		/// <summary>
 		/// Determines if the desired file system object is a .lnk file.
 		/// </summary>
-		public static bool IsLnk(FileInfo fi) {
+		public static bool IsLnk(this FileInfo fi) {
 			return string.Compare(fi.Extension, ".lnk", true) == 0;
 		}
 
 		/// <summary>
 		/// Determines if the desired file system object is a .url file.
 		/// </summary>
-		public static bool IsURL(FileInfo fi) {
+		public static bool IsURL(this FileInfo fi) {
 			return string.Compare(fi.Extension, ".url", true) == 0;
 		}
 
@@ -63,7 +63,7 @@ namespace WbfsSync.Core {
 		/// <param name="fi">Desired shortcut ('.lnk') file that contains the desired path.</param>
 		/// <param name="path">Path found from the shortcut file.</param>
 		/// <param name="icon">Path of the icon to be found.</param>
-		public static bool GetShortcutPath(FileInfo fi, out string path, out string icon) {
+		public static bool GetShortcutPath(this FileInfo fi, out string path, out string icon) {
 			try {
 				IWshRuntimeLibrary.IWshShortcut sc = shell.CreateShortcut(fi.FullName);
 				path = sc.TargetPath;
@@ -82,7 +82,7 @@ namespace WbfsSync.Core {
 		/// <param name="fi">Desired URL ('.URL') file that contains the desired path.</param>
 		/// <param name="path">Path found from the shortcut file.</param>
 		/// <param name="icon">Path of the icon to be found.</param>
-		public static bool GetURLPath(FileInfo fi, out string path, out string icon) {
+		public static bool GetURLPath(this FileInfo fi, out string path, out string icon) {
 			path = string.Empty;
 			icon = string.Empty;
 
@@ -107,7 +107,7 @@ namespace WbfsSync.Core {
 		/// </summary>
 		/// <param name="di">Desired DirectoryInfo to pull an Icon from.</param>
 		/// <param name="size">Size of icon. 16x16, 24x24, 32x32, 48x48, 96x96, 256x256</param>
-		public static ImageSource GetFolderIcon(DirectoryInfo di, int size) {
+		public static ImageSource GetFolderIcon(this DirectoryInfo di, int size) {
 			ImageSource[] frames = null;
 
 			string desktopini = Path.Combine(di.FullName, "desktop.ini");
@@ -232,7 +232,7 @@ namespace WbfsSync.Core {
 		/// Get the 16x16 pack URI image source of the called folder.
 		/// </summary>
 		/// <param name="path">Folder path to get the miniature of.</param>
-		public static ImageSource GetFolderMiniature(string path) {
+		public static ImageSource GetFolderMiniature(this string path) {
 			string miniPath = "pack://application:,,/Icons/Links/";
 			string miniFile = null;
 			ImageSourceConverter isc = new ImageSourceConverter();
@@ -309,7 +309,7 @@ namespace WbfsSync.Core {
 		/// Pulls an ImageSource from a Rez pack URI by requesting the file path after "pack://application:,,/"
 		/// </summary>
 		/// <param name="source">File after the pack path ex: "pack://application:,,/Icons/Locations/icon_bios"</param>
-		public static ImageSource LoadImageLocal(string source) {
+		public static ImageSource LoadImageLocal(this string source) {
 			ImageSourceConverter isc = new ImageSourceConverter();
 			return isc.ConvertFromString(("pack://application:,,/" + source)) as ImageSource;
 		}
