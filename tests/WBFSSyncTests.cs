@@ -32,6 +32,13 @@ namespace WBFSSync.Tests
             Assert.Equal(0, wbfs.DiscCount);
             wbfs.Close();
 
+            // A header that disagrees with the device size opens only when forced.
+            using (FileStream fs = File.OpenWrite(Path.Combine(Images.Drives, "E.img")))
+                fs.SetLength(3L << 30);
+            Assert.Equal(-5, wbfs.Open("E:\\", false));
+            Assert.Equal(0, wbfs.Open("E:\\", true));
+            wbfs.Close();
+
             Assert.Equal(-12, wbfs.Open("Q:\\", false));
             string notPartition = Path.Combine(Images.Folder("open"), "plain.img");
             File.WriteAllBytes(notPartition, new byte[4096]);

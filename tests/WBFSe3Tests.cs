@@ -101,6 +101,9 @@ namespace WBFSSync.Tests
             Assert.Equal("RABC01", wbfs.Code);
             Assert.Equal("First Game", wbfs.Name);
             Assert.Equal(used.Length, wbfs.WiiSectorUsage.CountOnes());
+            // The header primitive of the rename, on the disc inside the .wbfs file.
+            Assert.Equal(WbfsError.Ok, wbfs.ChangeHeader("RNEW01", "Renamed"));
+            Assert.Equal("Renamed", Load(wbfs.FullName).Name);
 
             CopyLikeFileOp(iso, "E:\\", "[RABC01] First Game");
             WbfsPath disc = new WbfsPath(dev.Name, dev.GetFileNames());
