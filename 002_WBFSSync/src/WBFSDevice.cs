@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using WBFSe3.IO;
 using WBFSe3.Streams;
 using WBFSe3.Wbfs;
@@ -58,7 +57,7 @@ namespace WBFSSync
 
         public int DiscCount
         {
-            get { return device.GetFileNames().Count(n => n != null); }
+            get { return device.GetDiscIndexes().Length; }
         }
 
         /// <summary>
@@ -66,11 +65,8 @@ namespace WBFSSync
         /// </summary>
         public IDisc GetDiscByIndex(int index)
         {
-            string[] names = device.GetFileNames();
-            for (int slot = 0; slot < names.Length; slot++)
-                if (names[slot] != null && index-- == 0)
-                    return LoadDisc(slot);
-            return null;
+            int[] slots = device.GetDiscIndexes();
+            return index < slots.Length ? LoadDisc(slots[index]) : null;
         }
 
         /// <summary>

@@ -2,7 +2,6 @@ namespace WBFSe3.Formats
 {
     #region Using directives
 
-    using System;
     using System.IO;
 
     using WBFSe3.IO;
@@ -40,10 +39,10 @@ namespace WBFSe3.Formats
                 return rc == WbfsError.WbfsMagic ? WbfsError.FormatNotFound : rc;
             try
             {
-                int slot = Array.FindIndex(dev.GetFileNames(), n => n != null);
-                if (slot < 0)
+                int[] slots = dev.GetDiscIndexes();
+                if (slots.Length == 0)
                     return WbfsError.FormatNotFound;
-                if ((rc = dev.LoadDisc(slot, this, FileNames(dir.Path, file), out info)) != WbfsError.Ok)
+                if ((rc = dev.LoadDisc(slots[0], this, FileNames(dir.Path, file), out info)) != WbfsError.Ok)
                     return rc;
             }
             finally

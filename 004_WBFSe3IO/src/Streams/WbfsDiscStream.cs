@@ -46,6 +46,25 @@ namespace WBFSe3.Streams
                 Array.Clear(buffer, offset, SectorSize);
         }
 
+        /// <summary>
+        /// Reads only the disk sectors that hold the bytes asked for, not whole WBFS sectors: the
+        /// disc header and partition tables are a few small reads.
+        /// </summary>
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            count = (int)Math.Max(0, Math.Min(count, Length - Position));
+            for (int done = 0, n; done < count; done += n, Position += n)
+            {
+                int sector = (int)(Position / SectorSize), inSector = (int)(Position % SectorSize);
+                n = Math.Min(count - done, SectorSize - inSector);
+                if (table[sector] == 0)
+                    Array.Clear(buffer, offset + done, n);
+                else
+                    device.Read((long)table[sector] * SectorSize + inSector, buffer, offset + done, n);
+            }
+            return count;
+        }
+
         public override void WriteSector(int sector, byte[] buffer, int offset)
         {
             if (table[sector] == 0 && (table[sector] = device.AllocSector()) == 0)

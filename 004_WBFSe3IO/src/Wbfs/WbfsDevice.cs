@@ -5,6 +5,7 @@ namespace WBFSe3.Wbfs
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Runtime.InteropServices;
 
     using WBFSe3.Formats;
@@ -181,6 +182,15 @@ namespace WBFSe3.Wbfs
         #region Public Instance Members: disc table
 
         /// <summary>
+        /// Gets the used disc slots, from the disc table.
+        /// </summary>
+        public int[] GetDiscIndexes()
+        {
+            lock (this)
+                return Enumerable.Range(0, maxDiscs).Where(i => head[HeadDiscTable + i] != 0).ToArray();
+        }
+
+        /// <summary>
         /// Gets the "[CODE] Title" name of the disc in each slot, null for a free slot.
         /// </summary>
         public string[] GetFileNames()
@@ -189,8 +199,8 @@ namespace WBFSe3.Wbfs
             {
                 string[] names = new string[maxDiscs];
                 byte[] header = new byte[hdSectorSize];
-                for (int i = 0; i < maxDiscs; i++)
-                    if (head[HeadDiscTable + i] != 0 && ReadAt(SlotPosition(i), header) == WbfsError.Ok)
+                foreach (int i in GetDiscIndexes())
+                    if (ReadAt(SlotPosition(i), header) == WbfsError.Ok)
                         names[i] = WbfsHelper.GetDiscFileName(WbfsHelper.GetCode(header), WbfsHelper.GetTitle(header));
                 return names;
             }
@@ -209,9 +219,8 @@ namespace WBFSe3.Wbfs
             lock (this)
             {
                 byte[] header = new byte[hdSectorSize];
-                for (int i = 0; i < maxDiscs; i++)
-                    if (head[HeadDiscTable + i] != 0 && ReadAt(SlotPosition(i), header) == WbfsError.Ok
-                        && WbfsHelper.GetCode(header) == code)
+                foreach (int i in GetDiscIndexes())
+                    if (ReadAt(SlotPosition(i), header) == WbfsError.Ok && WbfsHelper.GetCode(header) == code)
                         return i;
             }
             return -1;
@@ -422,6 +431,17 @@ namespace WBFSe3.Wbfs
                 }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Reads bytes from any position, through the disk sectors that hold them.
+        /// </summary>
+        internal void Read(long position, byte[] buffer, int offset, int count)
+        {
+            long start = position & ~(long)(hdSectorSize - 1);
+            byte[] data = new byte[Align((int)(position - start) + count)];
+            Check(ReadAt(start, data));
+            Array.Copy(data, position - start, buffer, offset, count);
         }
 
         internal void ReadSector(int sector, byte[] buffer, int offset)
