@@ -88,8 +88,8 @@ namespace WBFSSync
             {
                 byte[] header = new byte[WbfsHelper.DiscHeaderSize];
                 stream.Read(header, 0, header.Length);
-                Code = Encoding.ASCII.GetString(header, 0, WbfsHelper.CodeLength).TrimEnd('\0');
-                Name = Encoding.UTF8.GetString(header, WbfsHelper.TitlePosition, WbfsHelper.TitleLength).TrimEnd('\0');
+                Code = WbfsHelper.GetCode(header);
+                Name = WbfsHelper.GetTitle(header);
             }
             return 0;
         }

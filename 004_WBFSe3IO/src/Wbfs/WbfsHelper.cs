@@ -146,12 +146,18 @@ namespace WBFSe3.Wbfs
             return string.Format("[{0}] {1}", code, title);
         }
 
-        internal static string GetCode(byte[] header)
+        /// <summary>
+        /// Gets the game code from a disc header.
+        /// </summary>
+        public static string GetCode(byte[] header)
         {
             return System.Text.Encoding.ASCII.GetString(header, 0, CodeLength).TrimEnd('\0');
         }
 
-        internal static string GetTitle(byte[] header)
+        /// <summary>
+        /// Gets the game title from a disc header.
+        /// </summary>
+        public static string GetTitle(byte[] header)
         {
             return System.Text.Encoding.UTF8.GetString(header, TitlePosition, TitleLength).TrimEnd('\0');
         }
