@@ -228,6 +228,16 @@ namespace WBFSSync.Tests
             Assert.True(drive.IsFatWbfs);
             drive.IsFatWbfs = false;
             Assert.DoesNotContain(drive.Serial, WbfsDriveInfo.GetFatWbfsSNs());
+
+            // A game copied to F:\ the way FileOp copies it lands in the drive's folder and loads back.
+            WbfsLoader.LoadBuiltIn();
+            CopyLikeFileOp(Load(Images.Iso(Images.Folder("fat"), "RABC01", "First Game")), "F:\\", "[RABC01] First Game.wbfs");
+            Assert.True(File.Exists(Path.Combine(Images.Drives, "F", "[RABC01] First Game.wbfs")));
+            WbfsPath games = new WbfsPath("F:\\");
+            Assert.Equal(new[] { "[RABC01] First Game.wbfs" }, games.Files);
+            WbfsFileInfo back;
+            Assert.Equal(WbfsError.Ok, WbfsLoader.LoadFile(games, games[0], out back));
+            Assert.Equal("First Game", back.Name);
         }
     }
 }

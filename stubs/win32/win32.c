@@ -10,6 +10,8 @@
  * Path translator: LD_PRELOAD=.../libwin32.so mono prog.exe turns '\' into
  * '/' in the paths given to open, stat, mkdir and the like, which Mono does
  * not do. A mkdir whose parents were hidden behind backslashes makes them.
+ * A drive "F:" in such a path, at its start or in the "<working folder>/F:\"
+ * that Mono makes of "F:\", is the folder of drive F: below.
  *
  * Win32 functions: <dllmap dll="kernel32.dll" target="libwin32.so"/> (and
  * one for User32.dll) in the assembly's .config routes the imports here;
@@ -46,14 +48,30 @@
  * Path translation (LD_PRELOAD)
  * ------------------------------------------------------------------- */
 
-/* p with every '\' turned into '/', copied to buf; p itself if it has none. */
+enum { NO_DRIVE, IMAGE, FOLDER };	/* what a drive letter is */
+static int drive(int c, char *path);
+
+/*
+ * p with every '\' turned into '/', copied to buf; p itself if it has none.
+ * A component "X:" that starts the path or follows a '/', and ends it or is
+ * followed by a '/', is the root of folder drive X: all up to it becomes the
+ * drive's folder, so "F:\a" and "/wd/F:\a" are both "$WIN32_DRIVES/F/a".
+ */
 static const char *fix(const char *p, char *buf)
 {
-	size_t i, n;
+	char d[PATH_MAX];
+	size_t i, n, k;
 
 	if (!p || !strchr(p, '\\') || (n = strlen(p)) >= PATH_MAX) return p;
 	for (i = 0; i <= n; i++)
 		buf[i] = p[i] == '\\' ? '/' : p[i];
+	for (i = 0; i < n; i++)
+		if ((!i || buf[i - 1] == '/') && buf[i + 1] == ':' && (buf[i + 2] == '/' || !buf[i + 2])
+		    && drive(buf[i], d) == FOLDER && (k = strlen(d)) + n - i - 2 < PATH_MAX) {
+			memmove(buf + k, buf + i + 2, n - i - 1);
+			memcpy(buf, d, k);
+			break;
+		}
 	return buf;
 }
 
@@ -159,6 +177,8 @@ typedef uint16_t WCHAR;	/* a UTF-16 unit; wchar_t is 4 bytes here */
 #define DRIVE_FIXED 3
 #define IOCTL_DISK_GET_DRIVE_GEOMETRY 0x00070000
 #define IOCTL_DISK_GET_PARTITION_INFO 0x00074004
+#define FSCTL_LOCK_VOLUME 0x00090018
+#define FSCTL_DISMOUNT_VOLUME 0x00090020
 
 enum {
 	ERROR_INVALID_FUNCTION = 1, ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3,
@@ -184,7 +204,6 @@ _Static_assert(sizeof(PARTITION_INFORMATION) == 32, "PARTITION_INFORMATION is 32
 
 #define NFD 1024
 static unsigned char is_drive[NFD];	/* fds opened as \\.\X: */
-enum { NO_DRIVE, IMAGE, FOLDER };	/* what a drive letter is */
 
 /* Fail with the Windows error code e. */
 static BOOL fail(int e)
@@ -272,13 +291,14 @@ static int drive(int c, char *path)
 {
 	const char *d = getenv("WIN32_DRIVES");
 	struct stat st;
+	REAL(stat);	/* not the wrapped stat: fix() asks here */
 
 	if (c >= 'a' && c <= 'z') c -= 'a' - 'A';
 	if (!d || !*d || c < 'A' || c > 'Z') return NO_DRIVE;
 	snprintf(path, PATH_MAX, "%s/%c.img", d, c);
-	if (stat(path, &st) == 0 && !S_ISDIR(st.st_mode)) return IMAGE;
+	if (real(path, &st) == 0 && !S_ISDIR(st.st_mode)) return IMAGE;
 	snprintf(path, PATH_MAX, "%s/%c", d, c);
-	if (stat(path, &st) == 0 && S_ISDIR(st.st_mode)) return FOLDER;
+	if (real(path, &st) == 0 && S_ISDIR(st.st_mode)) return FOLDER;
 	return NO_DRIVE;
 }
 
@@ -411,6 +431,8 @@ BOOL DeviceIoControl(HANDLE h, DWORD code, void *in, DWORD inSize, void *out,
 	} else if (code == IOCTL_DISK_GET_PARTITION_INFO) {
 		o.p = (PARTITION_INFORMATION){ .PartitionLength = st.st_size, .PartitionNumber = 1 };
 		n = sizeof o.p;
+	} else if (code == FSCTL_LOCK_VOLUME || code == FSCTL_DISMOUNT_VOLUME) {
+		return 1;	/* an image has no file system to lock or dismount */
 	} else {
 		return fail(ERROR_INVALID_FUNCTION);
 	}

@@ -132,6 +132,16 @@ namespace WBFSe3.Wbfs
             IntPtr h = WbfsNative.CreateFile(GetDevicePath(driveName), WbfsNative.GENERIC_READ | WbfsNative.GENERIC_WRITE, 3, IntPtr.Zero, WbfsNative.OPEN_EXISTING, 0, IntPtr.Zero);
             if (h == WbfsNative.INVALID_HANDLE_VALUE)
                 return (WbfsError)Marshal.GetLastWin32Error();
+            // Windows writes over a volume's file system only once it is locked and dismounted.
+            int returned;
+            if (IsDriveRoot(driveName)
+                && !(WbfsNative.DeviceIoControl(h, WbfsNative.FSCTL_LOCK_VOLUME, IntPtr.Zero, 0, null, 0, out returned, IntPtr.Zero)
+                && WbfsNative.DeviceIoControl(h, WbfsNative.FSCTL_DISMOUNT_VOLUME, IntPtr.Zero, 0, null, 0, out returned, IntPtr.Zero)))
+            {
+                WbfsError error = (WbfsError)Marshal.GetLastWin32Error();
+                WbfsNative.CloseHandle(h);
+                return error;
+            }
             int sectorSize;
             long length;
             WbfsDevice d = new WbfsDevice(h, driveName);
