@@ -24,7 +24,11 @@ namespace WBFSSync.Tests
             Assert.Equal("E:\\Games", EnvVars.Expand("%computer%\\E:\\Games"));
             Assert.Equal("%computer%", EnvVars.Expand("%Computer%\\"));
             Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) + "\\a", EnvVars.Expand("%desktop%\\a"));
-            Assert.Equal("%recent%\\", EnvVars.Expand("%recent%\\"));
+            string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            Assert.Equal(profile + "\\Links\\a", EnvVars.Expand("%favorites%\\a"));
+            Assert.Equal(profile + "\\Downloads", EnvVars.Expand("%Downloads%"));
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Recent) + "\\", EnvVars.Expand("%recent%\\"));
+            Assert.Equal("%libraries%\\", EnvVars.Expand("%libraries%\\"));
             Assert.Equal("C:\\%x%", EnvVars.Expand("C:\\%x%"));
 
             Assert.True(EnvVars.HasVar("%libraries%\\"));
@@ -119,9 +123,12 @@ namespace WBFSSync.Tests
         [Fact]
         public void CancelDropsUnitStepsAndCompletesAtTheEndedItem()
         {
-            Operation op = new Operation("Delete", OperationType.Delete) { TotalCount = 3, CurrentCount = 1 };
+            // As FileOp.CopyAsync when Cancel comes before the first copy sets CurrentCount.
+            Operation op = new Operation("Copy", OperationType.Copy) { TotalCount = 3 };
             List<string> events = Record(op);
             WbfsError last = WbfsError.None;
+            double progress = double.NaN;
+            op.StepUpdated += (s, e, i) => progress = op.Total + (double)op.Current / op.CurrentCount;
             op.Completed += (s, e, i) => last = e;
             op.Cancel();
             Assert.True(op.IsCanceled);
@@ -132,6 +139,7 @@ namespace WBFSSync.Tests
             op.Step(-1, WbfsError.Cancel);
             Assert.Equal(new[] { "updated:1", "completed:0", "done:-1" }, events);
             Assert.Equal(WbfsError.Cancel, last);
+            Assert.Equal(1.0, progress);
         }
 
         /// <summary>

@@ -79,9 +79,9 @@ namespace WbfsSync
             foreach (WbfsFormat format in WbfsLoader.GetLoadedFormats())
             {
                 // Each entry reuses the Paste command, so it shares CanPaste and the Paste
-                // handler.
+                // handler, which copies in the format the entry carries.
                 if(format.Extension != string.Empty) pasteAsMenu.Items.Add(
-                    new MenuItem { Header = format.Name, Command = ApplicationCommands.Paste });
+                    new MenuItem { Header = format.Name, Command = ApplicationCommands.Paste, CommandParameter = format });
             }
 
             // These handlers only fire once WndProc is hooked in OnSourceInitialized.
@@ -563,14 +563,15 @@ namespace WbfsSync
         #region Quicklink Copy/Paste
 
         /// <summary>
-        /// Each library gets a 16-pixel folder icon and uses the folder's full path as its link.
+        /// Each library gets a 16-pixel folder icon and uses "%computer%\" and the folder's full
+        /// path as its link.
         /// </summary>
         private void AddLibraryLink(string path)
         {
             DirectoryInfo dir = new DirectoryInfo(path);
             QuickLink link = new QuickLink();
             link.Icon = dir.GetFolderIcon(16);
-            link.Link = dir.FullName;
+            link.Link = "%computer%\\" + dir.FullName;
             link.Text = dir.Name;
             link.Level = 10;
             quickLibraries.Items.Add(link);
@@ -769,7 +770,7 @@ namespace WbfsSync
             string destination = GetPasteFolder(e.OriginalSource);
 
             // The same call serves both copy and cut; cutClipboard selects the move.
-            FileOp.BeginCopy(clipboard, destination, null, cutClipboard, OperationFinishedAsync);
+            FileOp.BeginCopy(clipboard, destination, e.Parameter as WbfsFormat, cutClipboard, OperationFinishedAsync);
         }
 
         private void Open(object sender, ExecutedRoutedEventArgs e)

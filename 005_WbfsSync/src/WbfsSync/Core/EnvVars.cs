@@ -57,6 +57,15 @@ namespace WbfsSync.Core {
 			else if(string.CompareOrdinal(var, "documents") == 0) {
 				path = path.Remove(0, end + 1); path = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + path;
 			}
+			else if(string.CompareOrdinal(var, "favorites") == 0) {
+				path = path.Remove(0, end + 1); path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Links" + path;
+			}
+			else if(string.CompareOrdinal(var, "recent") == 0) {
+				path = path.Remove(0, end + 1); path = Environment.GetFolderPath(Environment.SpecialFolder.Recent) + path;
+			}
+			else if(string.CompareOrdinal(var, "downloads") == 0) {
+				path = path.Remove(0, end + 1); path = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\Downloads" + path;
+			}
 			return path;
 		}
 

@@ -23,7 +23,7 @@ namespace WbfsSync.Core.Operations
 		public string Name;
 		public OperationType Type;
 
-		public int CurrentCount;
+		public int CurrentCount = 1;
 		public int Current;
 		public int TotalCount;
 		public int Total;
