@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -184,8 +185,15 @@ namespace WBFSSync.Tests
             string[] clipboard = null;
             ClipboardChangedDelegate onClipboard = c => clipboard = c;
             OperationManager.ClipboardChanged += onClipboard;
+            OperationManager.StartClipboardMonitoring(new IntPtr(5));
             OperationManager.StartClipboardMonitoring(new IntPtr(7));
             OperationManager.ProcessSystemMessage(0x308, IntPtr.Zero, IntPtr.Zero);
+            // Another window leaving the chain is passed on; only our successor leaving replaces it.
+            FieldInfo next = typeof(OperationManager).GetField("nextMonitor", BindingFlags.NonPublic | BindingFlags.Static);
+            OperationManager.ProcessSystemMessage(0x30D, new IntPtr(9), new IntPtr(3));
+            Assert.Equal(new IntPtr(5), next.GetValue(null));
+            OperationManager.ProcessSystemMessage(0x30D, new IntPtr(5), new IntPtr(3));
+            Assert.Equal(new IntPtr(3), next.GetValue(null));
             OperationManager.StopClipboardMonitoring();
             OperationManager.ClipboardChanged -= onClipboard;
             Assert.NotNull(clipboard);

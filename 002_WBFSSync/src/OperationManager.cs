@@ -36,7 +36,7 @@ namespace WBFSSync
         private static IntPtr thisMonitor = IntPtr.Zero;
         /// <summary>
         /// Next window in the clipboard viewer chain, as returned by SetClipboardViewer. It is
-        /// replaced when a WM_CHANGECBCHAIN message arrives, so removal always hands over the
+        /// replaced when a WM_CHANGECBCHAIN message removes it, so removal always hands over the
         /// latest successor.
         /// </summary>
         private static IntPtr nextMonitor = IntPtr.Zero;
@@ -52,6 +52,8 @@ namespace WBFSSync
         private static extern IntPtr SetClipboardViewer(IntPtr hWndNewViewer);
         [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "ChangeClipboardChain", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
         private static extern int ChangeClipboardChain(IntPtr hWndRemove, IntPtr hWndNewNext);
+        [System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "SendMessage", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         const int WM_DRAWCLIPBOARD = 0x308;
         const int WM_CHANGECBCHAIN = 0x30D;
@@ -179,17 +181,23 @@ namespace WBFSSync
         {
             // The system sends WM_DRAWCLIPBOARD to the viewer on every clipboard change.
             // Subscribers receive the DiscClipboard array rather than the system clipboard
-            // contents, and with no subscribers nothing happens.
+            // contents. The message is then passed on to the next viewer of the chain.
             if (msg == WM_DRAWCLIPBOARD)
             {
                 if (ClipboardChangedEvent != null)
                     ClipboardChangedEvent(DiscClipboard);
+                if (nextMonitor != IntPtr.Zero)
+                    SendMessage(nextMonitor, msg, wparam, lparam);
             }
             else if (msg == WM_CHANGECBCHAIN)
             {
-                // On WM_CHANGECBCHAIN, lparam holds the window that now follows the removed one in
-                // the chain, so it becomes the stored successor.
-                nextMonitor = lparam;
+                // On WM_CHANGECBCHAIN, wparam is the window removed and lparam the one that follows
+                // it. When the removed one is our successor, lparam takes its place; otherwise the
+                // message goes on down the chain.
+                if (wparam == nextMonitor)
+                    nextMonitor = lparam;
+                else if (nextMonitor != IntPtr.Zero)
+                    SendMessage(nextMonitor, msg, wparam, lparam);
             }
         }
         #endregion

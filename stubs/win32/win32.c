@@ -184,7 +184,8 @@ enum {
 	ERROR_INVALID_FUNCTION = 1, ERROR_FILE_NOT_FOUND = 2, ERROR_PATH_NOT_FOUND = 3,
 	ERROR_ACCESS_DENIED = 5, ERROR_INVALID_HANDLE = 6, ERROR_GEN_FAILURE = 31,
 	ERROR_FILE_EXISTS = 80, ERROR_INVALID_PARAMETER = 87, ERROR_DISK_FULL = 112,
-	ERROR_INSUFFICIENT_BUFFER = 122, ERROR_UNRECOGNIZED_VOLUME = 1005
+	ERROR_INSUFFICIENT_BUFFER = 122, ERROR_UNRECOGNIZED_VOLUME = 1005,
+	ERROR_INVALID_WINDOW_HANDLE = 1400
 };
 
 typedef struct {
@@ -520,7 +521,8 @@ BOOL SetVolumeLabelW(const WCHAR *root, const WCHAR *label)
 }
 
 /* ---------------------------------------------------------------------
- * user32: the clipboard viewer chain, of which only the head is kept
+ * user32: the clipboard viewer chain, of which only the head is kept; no
+ * window exists here, so a message sent to one fails as to a closed window
  * ------------------------------------------------------------------- */
 
 static HWND clip_head;
@@ -535,4 +537,10 @@ BOOL ChangeClipboardChain(HWND remove, HWND next)
 	__atomic_compare_exchange_n(&clip_head, &remove, next, 0,
 				    __ATOMIC_SEQ_CST, __ATOMIC_SEQ_CST);
 	return 1;
+}
+
+/* Mono looks up a CharSet.Auto import by its plain name here. */
+intptr_t SendMessage(HWND window, uint32_t msg, uintptr_t wParam, intptr_t lParam)
+{
+	return fail(ERROR_INVALID_WINDOW_HANDLE);
 }
