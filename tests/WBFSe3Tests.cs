@@ -80,6 +80,7 @@ namespace WBFSSync.Tests
             Assert.All(((WbfsDevice)drive).GetFileNames(), Assert.Null);
 
             Assert.NotEqual(WbfsError.Ok, WbfsDriveInfo.GetDrive("Q:\\", out drive));
+            Assert.Equal(WbfsError.DriveNotFound, WbfsDriveInfo.GetDrive("\\\\server\\games\\a.iso", out drive));
         }
 
         [Fact]

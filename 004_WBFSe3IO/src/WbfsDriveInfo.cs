@@ -395,12 +395,15 @@ namespace WBFSe3.IO
             // Only the first character of the upper-cased full path is used, so a path like
             // "e:\games" maps to index 4. A path that already starts with a drive letter is taken
             // as it is, since only Windows roots it. A path whose full form starts with something
-            // other than a letter, such as a UNC path, gives an index outside the 0..25 range of
-            // Drives.
+            // other than a letter, such as a UNC path, names no drive.
             string fullpath = (path.Length > 1 && path[1] == ':' ? path : Path.GetFullPath(path)).ToUpper();
             char driveLetter = fullpath[0];
 
             int index = driveLetter - 'A';
+            if (index < 0 || index >= Drives.Length)
+            {
+                return WbfsError.DriveNotFound;
+            }
             WbfsDriveInfo tempDriveInfo = Drives[index];
 
             if (tempDriveInfo != null)
