@@ -69,7 +69,8 @@ namespace Updater
 
 			if (File.Exists("wbfssync.ini"))
 			{
-				List<string> config = new List<string>(File.ReadAllLines("wbfssync.ini"));
+				// Read in the system ANSI code page, the one it is written in below.
+				List<string> config = new List<string>(File.ReadAllLines("wbfssync.ini", System.Text.Encoding.Default));
                 if (ContainsVariable(config, "Operations.PartitionSelection") < 0)
                 {
                     // Inserts after the anchor line. A missing anchor gives -1 + 1 = 0, so the
