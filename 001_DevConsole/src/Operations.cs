@@ -285,6 +285,7 @@ namespace DevConsole
                 StartTimer();
                 error = wbfs.AddDisc(scrub, Progress, false);
                 StopTimer();
+                scrub.Close();
             }
             else
             {

@@ -64,6 +64,11 @@ namespace DevConsole
             {
                 Console.Write("\n>");
                 string cmdstring = Console.ReadLine();
+                // The end of the input ends the console, as exit does.
+                if (cmdstring == null)
+                {
+                    break;
+                }
                 // Empty entries are dropped, so every token has at least one character. The
                 // indexing below depends on that.
                 List<string> arglist = new List<string>(cmdstring.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
