@@ -388,10 +388,9 @@ namespace WBFSSync
           if (emap.TryGetValue(px, out l))
           {
             // The map is rebuilt from the current lines before inserting, since earlier inserts
-            // may have moved the marker. l still comes from the old map, so it can point at a
-            // stale position.
+            // may have moved the marker, and the marker is read from the new map.
             BuildEntryPointMap(L, ref emap);
-            l = l + 1;
+            l = emap[px] + 1;
             L.Insert(l, px + '=' + v);
             continue;
           }

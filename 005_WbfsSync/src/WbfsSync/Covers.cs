@@ -142,6 +142,13 @@ namespace WBFSSync
             {
                 return;
             }
+            // A loaded thumbnail is released before the move, because Image.FromFile keeps its
+            // file locked until disposal.
+            int loaded = CoverLoaded(Path.GetFileNameWithoutExtension(e.OldName));
+            if (loaded >= 0)
+            {
+                LoadedCovers[loaded].Image.Dispose();
+            }
             // rename small preview too!
             if (File.Exists(ThumbsDir + e.OldName))
             {
@@ -157,8 +164,7 @@ namespace WBFSSync
             if ((index = CoverLoaded(Path.GetFileNameWithoutExtension(e.OldName))) >= 0)
             {
                 LoadedCover lc = LoadedCovers[index];
-                // The old image is disposed before reloading, because Image.FromFile keeps its
-                // file locked until disposal.
+                // The old image was disposed before the move; disposing it again does nothing.
                 lc.Image.Dispose();
                 lc.Image = Image.FromFile(Covers.ThumbsDir + e.Name);
                 lc.Code = Path.GetFileNameWithoutExtension(e.Name);
@@ -544,9 +550,9 @@ namespace WBFSSync
         /// <returns>Number of covers setted to download</returns>
         public static int SynchronizeFromLibraries(bool download)
         {
-            // Nothing is queued unless the caller asks for download and auto download is on. In
-            // that case the result is 0.
-            if (!download || !Covers.AutoDownloadCovers)
+            // Nothing is queued when auto download is off, unless the caller asks for download.
+            // In that case the result is 0.
+            if (!download && !Covers.AutoDownloadCovers)
             {
                 return 0;
             }
@@ -576,7 +582,7 @@ namespace WBFSSync
         /// <returns>Number of covers setted to download.</returns>
         internal static int SynchronizeFromDevices(bool download)
         {
-            if (!download || !Covers.AutoDownloadCovers)
+            if (!download && !Covers.AutoDownloadCovers)
             {
                 return 0;
             }
@@ -585,7 +591,7 @@ namespace WBFSSync
             // Drives are enumerated by index until the manager returns null.
             while ((drive = DeviceManager.DeviceManager.GetWBFSDrive(counter++)) != null)
             {
-                result += SynchronizeFromWBFSDrive((WBFSDrive)drive, false);
+                result += SynchronizeFromWBFSDrive((WBFSDrive)drive, download);
             }
             OperationManager.DownloadCovers();
             return result;
@@ -598,7 +604,7 @@ namespace WBFSSync
         /// <returns>Number of covers downloaded.</returns>
         public static int SynchronizeFromWBFSDrive(WBFSDrive drive, bool download)
         {
-            if (!download || !Covers.AutoDownloadCovers)
+            if (!download && !Covers.AutoDownloadCovers)
             {
                 return 0;   
             }
@@ -694,7 +700,11 @@ namespace WBFSSync
                     // The first 8 bytes are checked against the PNG signature. A response that is
                     // not a PNG is treated as "cover not found".
                     buffer = new byte[8];
-                    stream.Read(buffer, 0, 8);
+                    // A network stream may return fewer bytes than asked, so it is read until the
+                    // eight are in or the stream ends.
+                    int got = 0, n;
+                    while (got < 8 && (n = stream.Read(buffer, got, 8 - got)) > 0)
+                        got += n;
                     if (buffer[0] != 0x89 || buffer[1] != 0x50 || buffer[2] != 0x4E || buffer[3] != 0x47 ||
                         buffer[4] != 0x0D || buffer[5] != 0x0A || buffer[6] != 0x1A || buffer[7] != 0x0A)
                     {
@@ -753,6 +763,12 @@ namespace WBFSSync
                 catch (Exception exc)
                 {
                     Log.LogException(exc);
+                    // The retry opens its own context, so one left open here is closed first.
+                    if (context != null)
+                    {
+                        context.Close();
+                        context = null;
+                    }
                     if (original_region && original_tryed_with_en == false)
                     {
                         original_tryed_with_en = true;

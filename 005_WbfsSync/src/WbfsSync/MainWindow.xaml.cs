@@ -130,6 +130,7 @@ namespace WbfsSync
                 ex1.ShowDialog();
                 // Closing also runs OnClosing, which saves the configuration.
                 Close();
+                return;
             }
 
             try
@@ -144,6 +145,7 @@ namespace WbfsSync
                 DialogException ex1 = new DialogException(ex, string.Empty);
                 ex1.ShowDialog();
                 Close();
+                return;
             }
 
             SetBrowserMode(Config.BrowserMode);
@@ -769,8 +771,11 @@ namespace WbfsSync
         {
             string destination = GetPasteFolder(e.OriginalSource);
 
-            // The same call serves both copy and cut; cutClipboard selects the move.
+            // The same call serves both copy and cut; cutClipboard selects the move, and what is
+            // moved leaves the clipboard.
             FileOp.BeginCopy(clipboard, destination, e.Parameter as WbfsFormat, cutClipboard, OperationFinishedAsync);
+            if (cutClipboard)
+                clipboard = null;
         }
 
         private void Open(object sender, ExecutedRoutedEventArgs e)
@@ -900,14 +905,20 @@ namespace WbfsSync
 
         private void RemoveLibrary(object sender, ExecutedRoutedEventArgs e)
         {
-            BrowserItemData item = fileBrowser.SelectedItem as BrowserItemData;
-            DirectoryInfo dir = item.obj as DirectoryInfo;
-
-            for (int i = 0; i < Config.Libraries.Count; i++)
+            foreach (BrowserItemData item in fileBrowser.SelectedItems)
             {
-                // Library entries are matched case-insensitively against the folder's full path.
-                if (string.Compare(Config.Libraries[i], dir.FullName, StringComparison.CurrentCultureIgnoreCase) == 0)
-                    Config.Libraries.RemoveAt(i);
+                DirectoryInfo dir = item.obj as DirectoryInfo;
+
+                for (int i = 0; i < Config.Libraries.Count; i++)
+                {
+                    // Library entries are matched case-insensitively against the folder's full path.
+                    // Each has its quick link at the same index.
+                    if (string.Compare(Config.Libraries[i], dir.FullName, StringComparison.CurrentCultureIgnoreCase) == 0)
+                    {
+                        Config.Libraries.RemoveAt(i);
+                        quickLibraries.Items.RemoveAt(i);
+                    }
+                }
             }
 
             LoadPath(addressBar.Path);

@@ -26,6 +26,7 @@ namespace WBFSSync {
 							new Process() {
 								StartInfo = {
 									FileName = Application.ExecutablePath,
+									Arguments = string.Join(" ", args),
 									Verb="runas"
 								}
 							}.Start();

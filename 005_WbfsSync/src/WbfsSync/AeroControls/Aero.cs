@@ -9,10 +9,11 @@ namespace WBFSSync.AeroControls
     {
         /// <summary>
         /// With PreserveSig false, a failing HRESULT becomes an exception. That is why
-        /// IsAeroEnabled wraps the call.
+        /// IsAeroEnabled wraps the call. A return value stands for a last native out parameter,
+        /// so DwmExtendFrameIntoClientArea, which has none, returns void.
         /// </summary>
         [DllImport("dwmapi.dll", PreserveSig = false)]
-        public static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS margins);
+        public static extern void DwmExtendFrameIntoClientArea(IntPtr hwnd, ref MARGINS margins);
 
         [DllImport("dwmapi.dll", PreserveSig = false)]
         public static extern bool DwmIsCompositionEnabled();
@@ -77,10 +78,14 @@ namespace WBFSSync.AeroControls
         {
             Form window = sender as Form;
             margins = new MARGINS(window.Padding.Left, window.Padding.Right, window.Padding.Top, window.Padding.Bottom);
+            DwmExtendFrameIntoClientArea(window.Handle, ref margins);
+            window_Resize(sender, e);
+            window.Invalidate();
         }
 
         void window_BackColorChanged(object sender, EventArgs e)
         {
+            clientBrush.Dispose();
             clientBrush = new SolidBrush((sender as Form).BackColor);
         }
 

@@ -33,7 +33,9 @@ namespace WBFSSync.AeroControls
         protected override void OnBackColorChanged(EventArgs e)
         {
             // Rebuilt so background fills follow the new color rather than the one captured at
-            // construction.
+            // construction. The old brush is released first.
+            if (BackgroundBrush != null)
+                BackgroundBrush.Dispose();
             BackgroundBrush = new SolidBrush(BackColor);
             base.OnBackColorChanged(e);
         }
@@ -95,6 +97,7 @@ namespace WBFSSync.AeroControls
             // a top offset of 3. Width is the column width minus 5.
             RectangleF StrRect = new RectangleF(e.Bounds.Left + 4, e.Bounds.Top + ((e.Bounds.Height - Skin.IconTitleFont.Height) / 2), Columns[e.ColumnIndex].Width - 5, Skin.IconTitleFont.Height);
             e.Graphics.DrawString(e.Item.Text, Skin.IconTitleFont, Brushes.Black, StrRect, StrFormat);
+            StrFormat.Dispose();
 
             //Call Base Draw SubItem - for Focus Rectangle
             base.OnDrawSubItem(e);

@@ -345,6 +345,7 @@ namespace WBFSSync.AeroControls
 					e.Graphics.DrawString(parts[I], Skin.IconTitleFont, I == 0 ? System.Drawing.Brushes.Black : GrayBrush, rectText, sf);
 				}
 			}
+			sf.Dispose();
 
 			parts = null;
 			}
@@ -395,6 +396,7 @@ namespace WBFSSync.AeroControls
 					e.Graphics.DrawString(e.Item.SubItems[I].Text, Skin.IconTitleFont, I == 0 ? System.Drawing.Brushes.Black : GrayBrush, rectText, sf);
 				}
 			}
+			sf.Dispose();
 			}
 		}
 
@@ -423,6 +425,7 @@ namespace WBFSSync.AeroControls
 				System.Drawing.RectangleF rectText = new RectangleF(e.Bounds.Left, e.Bounds.Bottom - Skin.IconTitleFont.Height - 2, e.Bounds.Width, Skin.IconTitleFont.Height);
 				e.Graphics.DrawString(e.Item.Text, Skin.IconTitleFont, System.Drawing.Brushes.Black, rectText, sf);
 			}
+			sf.Dispose();
 		}
 
 		private void DrawDetailsSubItem(DrawListViewSubItemEventArgs e, bool mouseover)
@@ -555,6 +558,7 @@ namespace WBFSSync.AeroControls
 					System.Drawing.RectangleF rectText = new RectangleF(e.Bounds.Left + startt, e.Bounds.Top + (e.Bounds.Height - Skin.IconTitleFont.Height) / 2, Columns[e.ColumnIndex].Width - startt, Skin.IconTitleFont.Height);
 					e.Graphics.DrawString(e.SubItem.Text, Skin.IconTitleFont, first ? System.Drawing.Brushes.Black : GrayBrush, rectText, sf);
 				}
+				sf.Dispose();
 			}
 		}
 
@@ -601,6 +605,7 @@ namespace WBFSSync.AeroControls
 					System.Drawing.RectangleF rectText = new RectangleF(e.Bounds.Left + startt, e.Bounds.Top + (e.Bounds.Height - Skin.IconTitleFont.Height) / 2, e.Bounds.Width - startt, Skin.IconTitleFont.Height);
 					e.Graphics.DrawString(e.Item.Text, Skin.IconTitleFont, System.Drawing.Brushes.Black, rectText, sf);
 				}
+				sf.Dispose();
 			}
 		}
 

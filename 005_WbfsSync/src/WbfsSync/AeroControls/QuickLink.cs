@@ -251,6 +251,7 @@ namespace WBFSSync.AeroControls
             {
                 textDrawPos_x = SevenLeftMarginStart + (SevenLeftMarginAdd * level);
             }
+            this.Invalidate();
         }
 
         /// <summary>
@@ -374,7 +375,8 @@ namespace WBFSSync.AeroControls
         {
             base.OnMouseMove(e);
             mousePosition = new Point(e.X, e.Y);
-            if( specialimage != null )
+            // The icon is drawn only when both of its images are set, and only then is it a button.
+            if( specialimage != null && specialimageOver != null )
             {
                 bool in_special = CheckMouseIntersection(specialIconDrawPos_x, specialIconDrawPos_y, 11, 11);
                 // Repaint and toggle the tooltip only when the pointer crosses the icon border,
@@ -393,6 +395,12 @@ namespace WBFSSync.AeroControls
             if (disposing && components != null)
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                foreBrush.Dispose();
+                textFormat.Dispose();
+                specialTooltip.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -25,6 +25,7 @@ namespace WbfsSync.Core {
 			if(path[0] != '%') return false;
 
 			int end = path.IndexOf('%', 1);
+			if(end < 0) return false;
 			// Names are matched case-insensitively; only these four count as virtual places.
 			string var = path.Substring(1, end - 1).ToLower();
 			if(var == "computer") return true;
@@ -42,6 +43,7 @@ namespace WbfsSync.Core {
 			if(path[0] != '%') return path;
 
 			int end = path.IndexOf('%', 1);
+			if(end < 0) return path;
 			string var = path.Substring(1, end - 1).ToLower();
 			if(string.CompareOrdinal(var, "desktop") == 0) {
 				// Text after the closing '%' is kept, so "%desktop%\a" becomes the desktop

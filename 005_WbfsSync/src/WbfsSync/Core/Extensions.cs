@@ -46,9 +46,9 @@ namespace WbfsSync.Core {
 					string ext_f = k.GetValue(null) as string;
 					if(!string.IsNullOrEmpty(ext_f)) {
 						k = Registry.ClassesRoot.OpenSubKey(ext_f);
-						// A class key without a default value yields null here rather than the
-						// fallback text.
-						if(k != null) return k.GetValue(null) as string;
+						// A class key without a default value gives the fallback text below.
+						string name = k != null ? k.GetValue(null) as string : null;
+						if(!string.IsNullOrEmpty(name)) return name;
 					}
 				}
 				// Fallback, e.g. ".iso" gives "ISO File"; any exception gives an empty string.

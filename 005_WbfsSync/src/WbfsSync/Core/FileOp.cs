@@ -156,7 +156,7 @@ namespace WbfsSync.Core
 			// Load library paths
 			WbfsPath paths;
 			WbfsFileInfo[] knownFormats;
-			int loadCounter = 0;
+			int loadCounter = 0, stepCounter = 0;
 			foreach(string l in Config.Libraries)
 			{
 				try
@@ -164,6 +164,7 @@ namespace WbfsSync.Core
 					// If any library fails, an error is shown and the method returns before any
 					// thread is started.
 					paths = new WbfsPath(l);
+					stepCounter += paths.Count;
 
 					// Load library directory
 					DirectoryInfo di = new DirectoryInfo(l);
@@ -196,8 +197,9 @@ namespace WbfsSync.Core
 			{
 				// Load in thread
 				CurrentLoadOperation.Directory = null;
-				// The total is the sum of the known formats counted across all libraries above.
-				CurrentLoadOperation.TotalCount = loadCounter;
+				// The worker steps once per index of every library, including null entries, so the
+				// total is the sum of their counts.
+				CurrentLoadOperation.TotalCount = stepCounter;
 				CurrentLoadOperation.StepCompleted += asyncResponse;
 				CurrentLoadOperation.Completed += asyncResponse;
 				Threads.LaunchOperation(CurrentLoadOperation, LoadLibrariesAsync);
@@ -530,6 +532,9 @@ namespace WbfsSync.Core
 						if(exists[cm])
 							// Did not copy because the file exists in destination
 							op.Step(-1, WbfsError.Exists);
+						else if(dest[cm] == null)
+							// Did not copy because its temporary file could not be created
+							op.Step(-1, WbfsError.Fail);
 						else
 						{
 							// When the path has no directory part, the full path is shown instead.
@@ -544,10 +549,10 @@ namespace WbfsSync.Core
 								source, op.Source[cm].FileNames.Path, destination, op.Destination);
 							rc = CopyFile(op, op.Source[cm], dest[cm]);
 							// A canceled copy ends the batch and leaves the source of a move in
-							// place.
+							// place, and so does a failed one.
 							if(rc == WbfsError.Cancel)
 								break;
-							if(op.Type == OperationType.Move)
+							if(op.Type == OperationType.Move && rc == WbfsError.None)
 								DeleteFile(op, op.Source[cm]);
 						}
 					}
@@ -568,22 +573,23 @@ namespace WbfsSync.Core
 		{
 			WbfsError rc = WbfsError.None;
 			IntPtr buffer = IntPtr.Zero;
+			WbfsStream source = null, destination = null;
 			try
 			{
 				// Open format files
-				WbfsStream source;
 				rc = src.OpenRead(out source);
 				if(rc != WbfsError.None)
 				{
 					op.Dialog.BeginSetProgress(-2, 0);
 					MessageBox.Show(string.Format("Error {0}", (int)rc), "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
+					return rc;
 				}
-				WbfsStream destination;
 				rc = dest.OpenWrite(out destination);
 				if(rc != WbfsError.None)
 				{
 					op.Dialog.BeginSetProgress(-2, 0);
 					MessageBox.Show(string.Format("Error {0}", (int)rc), "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
+					return rc;
 				}
 
 				// Read usages
@@ -665,19 +671,26 @@ namespace WbfsSync.Core
 			}
 			catch(WbfsIOException ex)
 			{
+				rc = WbfsError.Fail;
 				op.Dialog.BeginSetProgress(-2, 0);
 				MessageBox.Show(string.Format("Error {0}", ex.NativeError), "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 			catch(Exception ex)
 			{
+				rc = WbfsError.Fail;
 				op.Dialog.BeginSetProgress(-2, 0);
-				MessageBox.Show(string.Format(ex.Message, (int)rc), "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
+				MessageBox.Show(ex.Message, "WbfsSync", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 			finally
 			{
-				// The unmanaged buffer is freed on every path, including exceptions.
+				// The unmanaged buffer is freed and the streams are closed on every path, including
+				// exceptions; closing a stream twice does nothing.
 				if(buffer != IntPtr.Zero)
 					Marshal.FreeHGlobal(buffer);
+				if(source != null)
+					source.Close();
+				if(destination != null)
+					destination.Close();
 			}
 			return rc;
 		}
