@@ -142,12 +142,13 @@ namespace WBFSSync
             {
                 return;
             }
-            // A loaded thumbnail is released before the move, because Image.FromFile keeps its
-            // file locked until disposal.
-            int loaded = CoverLoaded(Path.GetFileNameWithoutExtension(e.OldName));
-            if (loaded >= 0)
+            // The loaded cache is keyed by code without extension, so the old name is looked up.
+            // Its image is released before the move, because Image.FromFile keeps its file locked
+            // until disposal.
+            int index = CoverLoaded(Path.GetFileNameWithoutExtension(e.OldName));
+            if (index >= 0)
             {
-                LoadedCovers[loaded].Image.Dispose();
+                LoadedCovers[index].Image.Dispose();
             }
             // rename small preview too!
             if (File.Exists(ThumbsDir + e.OldName))
@@ -158,14 +159,10 @@ namespace WBFSSync
             {
                 ResizeImage.ResizeFile(CoversDir + e.Name, ThumbsDir + e.Name, Covers.CoverWidth, Covers.CoverHeight);
             }
-            int index = -1;
-            // The loaded cache is keyed by code without extension, so the old name is looked up
-            // and the entry is rebound to the new code.
-            if ((index = CoverLoaded(Path.GetFileNameWithoutExtension(e.OldName))) >= 0)
+            // The entry is rebound to the new code.
+            if (index >= 0)
             {
                 LoadedCover lc = LoadedCovers[index];
-                // The old image was disposed before the move; disposing it again does nothing.
-                lc.Image.Dispose();
                 lc.Image = Image.FromFile(Covers.ThumbsDir + e.Name);
                 lc.Code = Path.GetFileNameWithoutExtension(e.Name);
                 LoadedCovers[index] = lc;
