@@ -78,7 +78,7 @@ namespace WBFSe3.Formats
         internal override WbfsError Consolidate(WbfsFileInfo info, bool commit)
         {
             if (commit)
-                ((WbfsIsoStream)info.writer).SetLength(info.size);
+                info.writer.SetLength(info.size);
             info.writer.Dispose();
             info.writer = null;
             return Finish(info, commit);

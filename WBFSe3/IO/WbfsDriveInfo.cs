@@ -414,13 +414,13 @@ namespace WBFSe3.IO
                 WbfsError error = tempDriveInfo.Update();
                 if (error != WbfsError.Ok)
                 {
-                    drive = (WbfsDriveInfo)tempDriveInfo;
+                    drive = tempDriveInfo;
                     Drives[index] = null;
-                    return (WbfsError)error;
+                    return error;
                 }
                 else
                 {
-                    drive = (WbfsDriveInfo)tempDriveInfo;
+                    drive = tempDriveInfo;
                     return WbfsError.Ok;
                 }
             }
@@ -576,7 +576,7 @@ namespace WBFSe3.IO
             {
                 // This must be read straight after the failed native call, before any other call
                 // can overwrite the thread's last error.
-                return (int)Marshal.GetLastWin32Error();
+                return Marshal.GetLastWin32Error();
             }
         }
 
@@ -598,7 +598,7 @@ namespace WBFSe3.IO
             ulong totalNumberOfFreeBytes;
             if (!WbfsNative.GetDiskFreeSpaceEx(name, out freeBytesAvailableToCaller, out totalNumberOfBytes, out totalNumberOfFreeBytes))
             {
-                return (int)Marshal.GetLastWin32Error();
+                return Marshal.GetLastWin32Error();
             }
             // Free and Used are based on the space available to the caller rather than the total
             // free space, so quotas are reflected. For example, 500 GB total with 120 GB available
@@ -677,7 +677,7 @@ namespace WBFSe3.IO
                 // fields consistent with the Size, Used and Free getters.
                 if ((result = ParseVolume()) == 0)
                 {
-                    result = (int)ParseSpace();
+                    result = ParseSpace();
                 }
             }
             // Listeners hear about every result, including errors that are later turned into Ok
