@@ -124,7 +124,7 @@ namespace WBFSSync
                         | ((access & FileAccess.Write) != 0 ? WbfsNative.GENERIC_WRITE : 0);
                     // FileMode's values are CreateFile's dispositions, but for Append.
                     IntPtr h = WbfsNative.CreateFile(path, generic, (uint)share, new IntPtr(securityAttributes),
-                        mode == FileMode.Append ? 4u : (uint)mode, (uint)attributes, IntPtr.Zero);
+                        mode == FileMode.Append ? (uint)FileMode.OpenOrCreate : (uint)mode, (uint)attributes, IntPtr.Zero);
                     if (h == WbfsNative.INVALID_HANDLE_VALUE)
                         return new IOContext(null, Marshal.GetLastWin32Error() == ERROR_ACCESS_DENIED ? IORet.IOR_AccessDenied : IORet.IOR_NativeError);
                     handles[path] = shared = new SharedHandle { Handle = h };

@@ -232,7 +232,7 @@ namespace WBFSSync
             try
             {
                 byte[] head = new byte[CisoHeaderSize];
-                if (ctx.Read(head, 0, head.Length) != IORet.IOR_Ok || Encoding.ASCII.GetString(head, 0, 4) != CisoMagic)
+                if (ctx.Read(head, 0, head.Length) != IORet.IOR_Ok || Encoding.ASCII.GetString(head, 0, CisoMagic.Length) != CisoMagic)
                     return Inconsistent;
                 int blockSize = BitConverter.ToInt32(head, 4);
                 if (blockSize <= 0 || blockSize % Sector != 0)

@@ -138,7 +138,7 @@ namespace WBFSSync
                 result = -16;
             }
             if (newCode != disc.Code && device.GetDiscIndex("[" + newCode + "]") >= 0)
-                return -10;
+                return (int)WbfsError.Exists;
             WbfsError rc = ((Disc)disc).Info.ChangeHeader(newCode, newName);
             return rc == WbfsError.Ok ? result : Result(rc);
         }
@@ -163,12 +163,12 @@ namespace WBFSSync
             if (code == ERROR_ACCESS_DENIED)
                 return -6;
             if (code == ERROR_DISK_FULL)
-                return -7;
+                return (int)WbfsError.DiskFull;
             if (code > 0)
                 return -12;
             if (rc == WbfsError.FormatNotFound || rc == WbfsError.IncompleteData)
-                return -8;
-            return code < -16 ? -1 : code;
+                return (int)WbfsError.DiscMagic;
+            return code < -16 ? (int)WbfsError.Fail : code;
         }
 
         private IDisc LoadDisc(int slot)
@@ -183,13 +183,13 @@ namespace WBFSSync
             if (existing != null)
             {
                 if (!overwrite)
-                    return -10;
+                    return (int)WbfsError.Exists;
                 existing.Delete();
             }
             WbfsFileInfo dest;
             device.CreateDisc(code, name, usage, out dest);
             if (dest.Size > device.Free)
-                return -7;
+                return (int)WbfsError.DiskFull;
             return Copy(source, usage, dest, progress);
         }
 
