@@ -71,7 +71,7 @@ namespace DevConsole
             // Unbuffered I/O needs sector-aligned offsets and lengths. Every read here uses
             // hdSectorSize or a multiple of it.
             WBFSSync.IIOContext ctxt = IOManager.CreateIOContext("DEVVERIFY", dev, FileAccess.ReadWrite, FileShare.None, 0, FileMode.Open, WBFSSync.EFileAttributes.EFA_NO_BUFFERING);
-            if (ctxt.Result != 0)
+            if (ctxt.Result != IORet.IOR_Ok)
             {
                 LogLine("Failed to open device! Error {0}", ctxt.Result);
             }
@@ -94,7 +94,6 @@ namespace DevConsole
                     UInt32 hdSectorSize = geo.BytesPerSector;
                     UInt32 hdSecs = (uint)(pinfo.PartitionLength / hdSectorSize);
                     byte hdSecSzS = bitshift(hdSectorSize);
-                    byte wbfsSecSzS = bitshift(hdSecs);
                     UInt32 wiiSecs = (uint)(((UInt64)hdSecs * hdSectorSize) / wiiSectorSize);
 
                     buffer = new byte[hdSectorSize];
@@ -155,7 +154,6 @@ namespace DevConsole
                         UInt16 sectors_per_disc_correct = (UInt16)(wiiSectorsPerDisc >> (wbfsSecSzS_correct - wiiSectorSize_s));
                         UInt16 blocksize_correct = (UInt16)(Align_LBA(discHeaderCopySize + (sectors_per_disc_correct * 2), hdSectorSize));
                         UInt32 freeblks_correct = (UInt32)((wbfsSecSzU_correct - (sectors_correct / 8)) >> hdSecSzS);
-                        UInt32 freeblks_sz = (uint)(Align_LBA(sectors_correct / 8, hdSectorSize));
 
                         // The disc table starts at byte 12 of the header sector, so no more than
                         // hdSectorSize - 12 entries fit there.
@@ -300,7 +298,7 @@ namespace DevConsole
 
 
             sb.Append("║ ");
-            float fill = (Console.WindowWidth-4) * (float)step / (float)steps;
+            float fill = (Console.WindowWidth-4) * (float)step / steps;
             for (i = 0; i < (int)fill; ++i)
                 sb.Append('█');
             while (i++ < Console.WindowWidth-4)
@@ -355,7 +353,7 @@ namespace DevConsole
         internal static Boolean IsSectorUsed(byte[] wbfssector0, Int32 pos, UInt16 sector)
         {
             int i = (sector - 1) / 32;
-            UInt32 s = ntohi(BitConverter.ToUInt32(wbfssector0, (Int32)(pos + (4 * i))));
+            UInt32 s = ntohi(BitConverter.ToUInt32(wbfssector0, pos + (4 * i)));
             return ((s & (1 << ((sector - 1) % 32))) == 0);
         }
         #endregion

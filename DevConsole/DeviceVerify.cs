@@ -37,7 +37,7 @@ namespace DevConsole
             string dev = "\\\\.\\" + drive + ':';
             Console.WriteLine("Opening Drive '{0}'...", dev);
             IIOContext ctxt = IOManager.CreateIOContext("DEVVERIFY", dev, FileAccess.Read, FileShare.ReadWrite, 0, FileMode.Open, EFileAttributes.EFA_NO_BUFFERING);
-            if (ctxt.Result != 0 || ctxt.Lock() != IORet.IOR_Ok)
+            if (ctxt.Result != IORet.IOR_Ok || ctxt.Lock() != IORet.IOR_Ok)
                 Console.WriteLine("Failed to open device! Error {0}", ctxt.Result);
             else if (ctxt.GetDiskGeometry().BytesPerSector == 0)
                 Console.WriteLine("Device is empty!");

@@ -62,11 +62,11 @@ namespace DevConsole
                 }
             }
             //Load language names
-            string[] filesname = Directory.GetFiles(ProjectPath + @"Language\", "*.inf");
+            string[] filesname = Directory.GetFiles(ProjectPath + LanguagePath, "*.inf");
             LanguageFiles.AddRange(filesname);
 
             //Load skin names
-            string[] skinname = Directory.GetDirectories(ProjectPath + @"Skin\");
+            string[] skinname = Directory.GetDirectories(ProjectPath + SkinPath);
             foreach (string item in skinname)
             {
                 string itemname = Path.GetFileName(item);
@@ -79,11 +79,11 @@ namespace DevConsole
             }
 
             //Load current changelog
-            if (File.Exists(ProjectPath + "changelog.txt"))
+            if (File.Exists(ProjectPath + ChangelogFile))
             {
                 // Read with the system ANSI code page. The edited changelog is written back with
                 // the same encoding.
-                Changelog = File.ReadAllLines(ProjectPath + "changelog.txt",Encoding.Default);
+                Changelog = File.ReadAllLines(ProjectPath + ChangelogFile,Encoding.Default);
             }
 
 
@@ -153,14 +153,14 @@ namespace DevConsole
             sr.WriteLine("VERSION:{0}", Version);
 
             //Do UPDATE
-            string updatepatheffective = ProjectPath + @"UPDATE\" + Version + @"\";
+            string updatepatheffective = ProjectPath + UpdatePath + Version + @"\";
             // Only the path relative to ProjectPath goes into the manifest. The effective path is
             // used for disk access.
             string updatepath = UpdatePath + Version + @"\";
             Directory.CreateDirectory(updatepatheffective);
 
             //Do Release
-            string releasepatheffective = ProjectPath + @"Releases\" + Version + @"\";
+            string releasepatheffective = ProjectPath + ReleasePath + Version + @"\";
             Directory.CreateDirectory(releasepatheffective);
             Directory.CreateDirectory(releasepatheffective + LanguagePath);
             Directory.CreateDirectory(releasepatheffective + SkinPath);
