@@ -124,10 +124,10 @@ namespace WbfsSync
                         AddDevice(drive, WbfsError.OK);
                 }
             }
-            catch (Exception ex0)
+            catch (Exception ex)
             {
-                DialogException ex1 = new DialogException(ex0, "Drive " + letter);
-                ex1.ShowDialog();
+                DialogException dialog = new DialogException(ex, "Drive " + letter);
+                dialog.ShowDialog();
                 // Closing also runs OnClosing, which saves the configuration.
                 Close();
                 return;
@@ -142,8 +142,8 @@ namespace WbfsSync
             }
             catch (Exception ex)
             {
-                DialogException ex1 = new DialogException(ex, string.Empty);
-                ex1.ShowDialog();
+                DialogException dialog = new DialogException(ex, string.Empty);
+                dialog.ShowDialog();
                 Close();
                 return;
             }
@@ -215,7 +215,7 @@ namespace WbfsSync
             // Paste goes into the item under the context menu only when it is the single selected
             // item and a folder or drive. Every other case pastes into the folder shown in the
             // address bar.
-            if (source is System.Windows.Controls.ListViewItem &&
+            if (source is ListViewItem &&
                 fileBrowser.SelectedItems.Count == 1 && (source as ListViewItem).IsSelected)
             {
                 BrowserItemData browserItem = fileBrowser.SelectedItem as BrowserItemData;

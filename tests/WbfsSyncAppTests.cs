@@ -14,7 +14,7 @@ namespace WBFSSync.Tests
     using WbfsSync.Core.Operations;
 
     /// <summary>
-    /// The parts of the WPF main program (005) that run without WPF.
+    /// The parts of the WPF main program (WbfsSync) that run without WPF.
     /// </summary>
     public class WbfsSyncAppTests
     {

@@ -219,7 +219,7 @@ namespace WbfsSync.Core {
 			else if(drive.IsFixed) {
 				// The drive holding the Windows system directory gets its own icon; only the
 				// system letter is uppercased before comparing.
-				if(char.ToUpper(Environment.SystemDirectory[0]) == ((FileSystemInfo)drive).Name[0]) path += "icon_wdrive/";
+				if(char.ToUpper(Environment.SystemDirectory[0]) == drive.Name[0]) path += "icon_wdrive/";
 				else path += "icon_drive/";
 			}
 			else path += "icon_rdrive/";
@@ -250,7 +250,7 @@ namespace WbfsSync.Core {
 					 if(wdi.IsWbfs || wdi.IsFatWbfs) miniFile = "icon_drive.png";
 				else if(wdi.IsCd) miniFile = "icon_cd.png";
 				else if(wdi.IsFixed) {
-					if(char.ToUpper(Environment.SystemDirectory[0]) == ((FileSystemInfo)wdi).Name[0]) miniFile = "icon_win.png";
+					if(char.ToUpper(Environment.SystemDirectory[0]) == wdi.Name[0]) miniFile = "icon_win.png";
 					else miniFile = "icon_drive.png";
 				}
 				else miniFile = "icon_removable.png";
@@ -311,7 +311,7 @@ namespace WbfsSync.Core {
 		/// <param name="source">File after the pack path ex: "pack://application:,,/Icons/Locations/icon_bios"</param>
 		public static ImageSource LoadImageLocal(this string source) {
 			ImageSourceConverter isc = new ImageSourceConverter();
-			return isc.ConvertFromString(("pack://application:,,/" + source)) as ImageSource;
+			return isc.ConvertFromString("pack://application:,,/" + source) as ImageSource;
 		}
 
 		/// <summary>
@@ -448,8 +448,8 @@ namespace WbfsSync.Core {
 					stream.WriteByte(icon.Height);
 					stream.WriteByte(icon.ColorCount);
 					stream.WriteByte(icon.Reserved);
-					stream.Write(BitConverter.GetBytes((short)icon.Planes), 0, 2);
-					stream.Write(BitConverter.GetBytes((short)icon.BitCount), 0, 2);
+					stream.Write(BitConverter.GetBytes(icon.Planes), 0, 2);
+					stream.Write(BitConverter.GetBytes(icon.BitCount), 0, 2);
 					stream.Write(BitConverter.GetBytes(icon.NumBytes), 0, 4);
 					// Offset = 6-byte header + 16 bytes per entry + image bytes already queued;
 					// with three entries the first image starts at 54. Only the first four bytes
